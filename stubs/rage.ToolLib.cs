@@ -4,40 +4,40 @@ using System;
 
 namespace rage.ToolLib.Logging
 {
-    public class ConsoleLogWriter
-    {
-        public void WriteLine(string text)
-        {
-            Console.WriteLine(text);
-        }
-    }
+	public class ConsoleLogWriter
+	{
+		public void WriteLine(string text)
+		{
+			Console.WriteLine(text);
+		}
+	}
 
-    public class ContextStack
-    {
-    }
+	public class ContextStack
+	{
+	}
 
-    public class TextLog
-    {
-        private readonly ConsoleLogWriter m_Writer;
+	public class TextLog
+	{
+		private readonly ConsoleLogWriter m_Writer;
 
-        public TextLog(ConsoleLogWriter writer, ContextStack contextStack)
-        {
-            m_Writer = writer;
-        }
+		public TextLog(ConsoleLogWriter writer, ContextStack contextStack)
+		{
+			m_Writer = writer;
+		}
 
-        public void Write(string message)
-        {
-            m_Writer.WriteLine(message);
-        }
+		public void Write(string message)
+		{
+			m_Writer.WriteLine(message);
+		}
 
-        public void Error(string message)
-        {
-            m_Writer.WriteLine("Error: " + message);
-        }
+		public void Error(string message)
+		{
+			m_Writer.WriteLine("Error: " + message);
+		}
 
-        public void Exception(Exception exception)
-        {
-            m_Writer.WriteLine("Exception: " + exception);
-        }
-    }
+		public void Exception(Exception exception)
+		{
+			m_Writer.WriteLine("Exception: " + exception);
+		}
+	}
 }

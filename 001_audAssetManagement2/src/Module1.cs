@@ -271,7 +271,8 @@ namespace audAssetManagement2
 		/// </summary>
 		public static bool IsReadOnly(string localPath)
 		{
-			return new FileInfo(localPath).IsReadOnly;
+			FileInfo file = new FileInfo(localPath);
+			return file.Exists && file.IsReadOnly;
 		}
 
 		/// <summary>
@@ -517,12 +518,10 @@ namespace audAssetManagement2
 
         private ArrayList m_Assets;
 
-        /// <summary>
-        /// The parent argument is not stored, so m_AssetManager stays null for local changelists.
-        /// </summary>
         public changelistLocal(assetManager parent, string change, string desc)
         {
             m_Assets = new ArrayList();
+            m_AssetManager = parent;
             m_Change = change;
             m_Desc = desc;
         }
@@ -548,21 +547,21 @@ namespace audAssetManagement2
             // The local mode only records the file; checkout, add and delete all create the same
             // kind of entry, and the lock flag and type are not used.
             asset val = new assetLocal(this, asset);
-            m_Assets.Add(val);
+            AddAsset(val);
             return val;
         }
 
         public override asset MarkAssetForAdd(string asset, string type)
         {
             asset val = new assetLocal(this, asset);
-            m_Assets.Add(val);
+            AddAsset(val);
             return val;
         }
 
         public override asset MarkAssetForDelete(string asset)
         {
             asset val = new assetLocal(this, asset);
-            m_Assets.Add(val);
+            AddAsset(val);
             return val;
         }
 
@@ -602,11 +601,13 @@ namespace audAssetManagement2
         internal override void RemoveAsset(asset asset)
         {
             m_Assets.Remove(asset);
+            raise_OnChangelistUpdated();
         }
 
         internal override void AddAsset(asset asset)
         {
             m_Assets.Add(asset);
+            raise_OnChangelistUpdated();
         }
 
         /// <summary>
@@ -685,11 +686,13 @@ namespace audAssetManagement2
         internal override void RemoveAsset(asset asset)
         {
             m_Assets.Remove(asset);
+            raise_OnChangelistUpdated();
         }
 
         internal override void AddAsset(asset asset)
         {
             m_Assets.Add(asset);
+            raise_OnChangelistUpdated();
         }
 
         public void Dispose()
