@@ -3,6 +3,11 @@
 using System;
 using audAssetManagement2;
 
+if (args.Length == 0)
+{
+	Console.WriteLine("usage: example FILE...");
+	return;
+}
 assetManager manager = assetManager.CreateInstance(0);
 Console.WriteLine("Init: " + manager.Init("localhost:1666", "example", Environment.UserName, "", "//depot/"));
 changelist change = manager.CreateNewChangelist("Files from the example");
