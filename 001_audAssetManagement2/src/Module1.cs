@@ -76,7 +76,33 @@ namespace audAssetManagement2
 
 		public abstract ArrayList GetAssets();
 
-		public abstract asset GetAsset(string path);
+		public virtual asset GetAsset(string path)
+		{
+			IEnumerator enumerator = GetAssets().GetEnumerator();
+			if (enumerator.MoveNext())
+			{
+				while (true)
+				{
+					asset val = (asset)enumerator.Current;
+					// Matches on either depot or local path, ignoring case, and returns the first
+					// asset that matches; duplicates added later are never reached.
+					if (!val.GetDepotPath().ToUpper().Equals(path.ToUpper()))
+					{
+						if (!val.GetLocalPath().ToUpper().Equals(path.ToUpper()))
+						{
+							if (enumerator.MoveNext())
+							{
+								continue;
+							}
+							break;
+						}
+					}
+					return val;
+				}
+			}
+			// Also reached when the list is empty.
+			return null;
+		}
 
 		internal abstract void RemoveAsset(asset asset);
 
@@ -568,34 +594,6 @@ namespace audAssetManagement2
         public override ArrayList GetAssets()
         {
             return m_Assets;
-        }
-
-	        public override asset GetAsset(string path)
-        {
-            IEnumerator enumerator = m_Assets.GetEnumerator();
-            if (enumerator.MoveNext())
-            {
-                while (true)
-                {
-                    asset val = (asset)enumerator.Current;
-                    // Matches on either depot or local path, ignoring case, and returns the first
-                    // asset that matches; duplicates added later are never reached.
-                    if (!val.GetDepotPath().ToUpper().Equals(path.ToUpper()))
-                    {
-                        if (!val.GetLocalPath().ToUpper().Equals(path.ToUpper()))
-                        {
-                            if (enumerator.MoveNext())
-                            {
-                                continue;
-                            }
-                            break;
-                        }
-                    }
-                    return val;
-                }
-            }
-            // Also reached when the list is empty.
-            return null;
         }
 
         internal override void RemoveAsset(asset asset)

@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 
 namespace audAssetManagement2
@@ -275,18 +274,6 @@ namespace audAssetManagement2
 		public override asset MarkAssetForDelete(string asset)
 		{
 			return Open("delete", asset);
-		}
-
-		public override asset GetAsset(string path)
-		{
-			foreach (asset val in m_Assets)
-			{
-				if (val.GetDepotPath().Equals(path, StringComparison.OrdinalIgnoreCase) || val.GetLocalPath().Equals(path, StringComparison.OrdinalIgnoreCase))
-				{
-					return val;
-				}
-			}
-			return null;
 		}
 
 		// Returns the first file opened, or null when the server refused.
