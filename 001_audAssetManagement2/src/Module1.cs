@@ -431,10 +431,8 @@ namespace audAssetManagement2
         {
             if (m_Changelists.ContainsKey(changeNo.ToLower()))
             {
-                // The key was tested lower-cased but is read as given, so a number differing only
-                // in case passes the check yet yields null here; keys are stored and looked up
-                // case-sensitively by Hashtable.
-                return (changelist)m_Changelists[changeNo];
+                // Read with the same lower-cased key that was tested.
+                return (changelist)m_Changelists[changeNo.ToLower()];
             }
             return null;
         }
@@ -490,10 +488,8 @@ namespace audAssetManagement2
         {
             if (m_Changelists.ContainsKey(changeNo.ToLower()))
             {
-                // The key was tested lower-cased but is read as given, so a number differing only
-                // in case passes the check yet yields null here; keys are stored and looked up
-                // case-sensitively by Hashtable.
-                return (changelist)m_Changelists[changeNo];
+                // Read with the same lower-cased key that was tested.
+                return (changelist)m_Changelists[changeNo.ToLower()];
             }
             return null;
         }
