@@ -108,7 +108,6 @@ namespace audAssetManagement2
 
 		internal abstract void AddAsset(asset asset);
 
-		[SpecialName]
 		protected virtual void raise_OnChangelistUpdated()
 		{
 			// Copies the delegate first so that a handler removed on another thread between the
@@ -325,7 +324,6 @@ namespace audAssetManagement2
 			}
 		}
 
-		[SpecialName]
 		protected void raise_OnViewUpdated()
 		{
 			OnViewUpdatedDelegate val = m_OnViewUpdated;
