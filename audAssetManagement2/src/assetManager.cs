@@ -361,38 +361,28 @@ namespace audAssetManagement2
             m_ClientName = null;
             m_UserName = null;
             m_Password = null;
-            // Allocates 3192 bytes of native memory, then runs the native initializer on it; num
-            // records whether the object was handed over, so the catch frees the raw block only
-            // when initialization threw before completing.
-            m_ClientUser = (CustomClientUser*)(void*)Module1.@new(3192u);
-            int num = 0;
+            // Allocates 3192 bytes of native memory, then runs the native initializer on it; the
+            // catch frees the raw block when initialization throws.
+            m_ClientUser = (CustomClientUser*)Module1.@new(3192u);
             try
             {
                 if (m_ClientUser != null)
                 {
                     m_ClientUser = Module1.zn(m_ClientUser);
-                    num = 1;
                 }
                 else
                 {
                     m_ClientUser = null;
-                    num = 1;
                 }
             }
             catch
             {
-                // Frees the raw block only if the initializer had not finished, so an object that
-                // was fully built is never released here.
-                if (num == 0)
-                {
-                    Module1.delete((void*)m_ClientUser);
-                }
+                Module1.delete(m_ClientUser);
                 throw;
             }
             // Allocates 8 bytes of native memory for the client wrapper, which is built around the
             // client user above, so that user must exist before this step runs.
-            m_Client = (clientWrapper*)(void*)Module1.@new(8u);
-            int num2 = 0;
+            m_Client = (clientWrapper*)Module1.@new(8u);
             try
             {
                 if (m_Client != null)
@@ -400,21 +390,15 @@ namespace audAssetManagement2
                     // The wrapper is initialized with the client user pointer; changelists and
                     // assets later share these same two pointers rather than owning copies.
                     m_Client = Module1.yj(m_Client, m_ClientUser);
-                    num2 = 1;
                 }
                 else
                 {
                     m_Client = null;
-                    num2 = 1;
                 }
             }
             catch
             {
-                // Frees the raw wrapper block only if its initializer had not finished.
-                if (num2 == 0)
-                {
-                    Module1.delete((void*)m_Client);
-                }
+                Module1.delete(m_Client);
                 throw;
             }
         }
